@@ -396,7 +396,7 @@ namespace CloudClip
         protected override CreateParams CreateParams { get { var p = base.CreateParams; p.ExStyle |= 0x080000A0; return p; } }
         public Overlay()
         {
-            FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; TopMost = true; Opacity = .88;
+            FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.Manual; ShowInTaskbar = false; TopMost = true; Opacity = .88;
             BackColor = Color.FromArgb(27, 43, 37); Size = new Size(340, 64);
             label.Dock = DockStyle.Fill; label.TextAlign = ContentAlignment.MiddleLeft; label.Padding = new Padding(18, 0, 12, 0);
             label.ForeColor = Color.White; label.Font = new Font("맑은 고딕", 10F);
