@@ -1,7 +1,7 @@
 /* Stand-in for Windows' user32.dll, which these Linux machines lack: a plain X11 replacement
  * (Xlib, XTest, XFixes) for the seven functions that Native in src/main.cs declares, so the
- * program's own code runs under Mono. Build: gcc -shared -fPIC -o libuser32.so user32.c -lX11 -lXtst -lXfixes
- * Mono loads it for "user32.dll" from LD_LIBRARY_PATH. It is not the Windows library. */
+ * program's own code runs under Mono. build.sh builds it as libuser32.so, which Mono loads for
+ * "user32.dll" from LD_LIBRARY_PATH. It is not the Windows library. */
 #include <X11/Xlib.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
@@ -17,7 +17,7 @@ typedef struct { uint32_t type; union { KEYBDINPUT keyboard; MOUSEINPUT mouse; }
 typedef struct { Window window; int id; KeyCode code; unsigned mods; } Hotkey;
 
 static Display *dpy; static Window root; static Atom post; static int fixes_event;
-static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER; static pthread_t thread; static volatile int stopping;
 static Hotkey hotkeys[64]; static int count; static unsigned sequence = 1; static int grab_failed;
 /* NumLock and CapsLock must not stop a hotkey, so each grab is repeated with them. */
 static const unsigned locks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
@@ -52,9 +52,11 @@ static void pump(void) {
 }
 static void *loop(void *unused) {
     struct pollfd p = { ConnectionNumber(dpy), POLLIN, 0 };
-    for (;;) { pthread_mutex_lock(&lock); pump(); pthread_mutex_unlock(&lock); poll(&p, 1, 50); }
+    while (!stopping) { pthread_mutex_lock(&lock); pump(); pthread_mutex_unlock(&lock); poll(&p, 1, 50); }
     return unused;
 }
+/* Mono unloads this library at exit; the event thread must end before its code goes away. */
+__attribute__((destructor)) static void stop(void) { if (dpy) { stopping = 1; pthread_join(thread, NULL); } }
 /* Opens this library's own connection to the program's display on first use; returns with lock held. */
 static int enter(void) {
     pthread_mutex_lock(&lock);
@@ -64,7 +66,7 @@ static int enter(void) {
     int error; XFixesQueryExtension(dpy, &fixes_event, &error);
     XFixesSelectSelectionInput(dpy, root, XInternAtom(dpy, "CLIPBOARD", False), XFixesSetSelectionOwnerNotifyMask);
     XFlush(dpy);
-    pthread_t thread; pthread_create(&thread, NULL, loop, NULL); pthread_detach(thread);
+    pthread_create(&thread, NULL, loop, NULL);
     return 1;
 }
 static int on_grab_error(Display *d, XErrorEvent *e) { (void)d; (void)e; grab_failed = 1; return 0; }
