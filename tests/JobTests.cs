@@ -1,6 +1,6 @@
 // One test a job: ClipApp created and run as Program runs it, driven through its own controls,
 // with the hotkeys pressed on the X display (xdotool) and a real text box as the foreground app.
-// tests/run provides the display, the user32 stand-in and the stand-in server (CLOUDCLIP_SERVER).
+// test.sh provides the display, the user32 stand-in and the stand-in server (CLOUDCLIP_SERVER).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

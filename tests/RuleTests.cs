@@ -16,7 +16,8 @@ namespace CloudClip.Tests
         public void ChunkedAndEmptyFilesComeBackEqual()
         {
             var api = new Api(JobTests.Account());
-            var large = new byte[4000001 + 3999999]; new Random(1).NextBytes(large);
+            // Two chunks: 4,000,000 bytes and one more.
+            var large = new byte[4000001]; new Random(1).NextBytes(large);
             var item = JobTests.Upload(api, "files", large, new byte[0]);
             var paths = api.Download(item, delegate { });
             Assert.Equal(large, File.ReadAllBytes(paths[0]));
