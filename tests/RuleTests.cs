@@ -1,7 +1,6 @@
 // The rules that the jobs rest on: Api against the stand-in server, and Settings.
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using Xunit;
