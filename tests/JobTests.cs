@@ -204,11 +204,12 @@ namespace CloudClip.Tests
             Until(() => Overlay() == "대기 중", "the status");
             // The overlay shows at the bottom right of the working area from its first message on.
             Assert.Equal(On(() => new Point(Screen.PrimaryScreen.WorkingArea.Right - 364, Screen.PrimaryScreen.WorkingArea.Bottom - 88)), On(() => ((Form)Field(app, "overlay")).Location));
-            On(() => typeof(ClipApp).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, true));
+            var busy = typeof(ClipApp).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
+            On(() => busy.SetValue(app, true));
             Menu("종료");
             Until(() => Overlay() == "전송이 완료된 뒤 종료해 주세요.", "the refusal");
             Assert.True(thread.IsAlive);
-            On(() => typeof(ClipApp).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, false));
+            On(() => busy.SetValue(app, false));
             Menu("종료");
             Assert.True(thread.Join(5000));
         }
