@@ -7,6 +7,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -139,6 +141,17 @@ namespace CloudClip.Tests
             Press(f, "로그인");
             Until(() => f.IsDisposed, "log in");
             Assert.NotEqual("", Settings.Load().GetToken());
+
+            // Closing the dialog while a sign-in is still running drops its answer; the program keeps running.
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            Menu("설정"); f = Dialog(); boxes = Boxes(f);
+            On(() => { boxes[0].Text = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port; boxes[2].Text = "pw1"; });
+            Press(f, "로그인");
+            using (listener.AcceptTcpClient()) { On(f.Close); Until(() => f.IsDisposed, "close"); }
+            listener.Stop(); Thread.Sleep(1000);
+            Menu("상태");
+            Until(() => Overlay() == "대기 중", "the status");
+            Assert.Equal(Server, Settings.Load().Server);
         }
 
         [Fact]
