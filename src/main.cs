@@ -137,10 +137,10 @@ namespace CloudClip
             return new INPUT { type = 1, data = new UNION { keyboard = new KEYBDINPUT { vk = vk, flags = up ? 2u : 0u } } };
         }
 
-        public static void Keys(ushort key)
+        public static void SendCtrl(ushort key)
         {
-            // Sends the key as a press and release wrapped inside a press and release of 0x11.
-            var inputs = new[] { InputFor(0x11, false), InputFor(key, false), InputFor(key, true), InputFor(0x11, true) };
+            // Sends the key as a press and release wrapped inside a press and release of Ctrl.
+            var inputs = new[] { InputFor((ushort)Keys.ControlKey, false), InputFor(key, false), InputFor(key, true), InputFor((ushort)Keys.ControlKey, true) };
             // SendInput returns how many events it inserted. Fewer than 4 means the input was
             // blocked.
             if (SendInput(4, inputs, Marshal.SizeOf(typeof(INPUT))) != 4)
@@ -149,9 +149,9 @@ namespace CloudClip
 
         public static bool ModifiersDown()
         {
-            int[] keys = { 0x10, 0x11, 0x12, 0x5B, 0x5C };
+            Keys[] keys = { Keys.ShiftKey, Keys.ControlKey, Keys.Menu, Keys.LWin, Keys.RWin };
             // The high bit of GetAsyncKeyState is set while the key is physically down.
-            foreach (int key in keys) if ((GetAsyncKeyState(key) & 0x8000) != 0) return true;
+            foreach (Keys key in keys) if ((GetAsyncKeyState((int)key) & 0x8000) != 0) return true;
             return false;
         }
     }
@@ -430,7 +430,7 @@ namespace CloudClip
             if (key == Keys.ControlKey || key == Keys.ShiftKey || key == Keys.Menu || key == Keys.LWin || key == Keys.RWin) return true;
             // keyData has no Win flag, so the Win keys are read directly. A negative value means
             // the key is down.
-            bool win = Native.GetAsyncKeyState(0x5B) < 0 || Native.GetAsyncKeyState(0x5C) < 0;
+            bool win = Native.GetAsyncKeyState((int)Keys.LWin) < 0 || Native.GetAsyncKeyState((int)Keys.RWin) < 0;
             string text = "";
             if ((keyData & Keys.Control) != 0) text += "Ctrl+";
             if ((keyData & Keys.Shift) != 0) text += "Shift+";
