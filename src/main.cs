@@ -370,10 +370,10 @@ namespace CloudClip
                     Directory.CreateDirectory(directory);
                     string output = Path.Combine(directory, name);
                     using (var response = Request("/items/" + item["id"] + "/files/" + i, "GET").GetResponse())
-                    using (var stream = response.GetResponseStream()) using (var file2 = File.Create(output))
+                    using (var stream = response.GetResponseStream()) using (var target = File.Create(output))
                     {
                         byte[] buffer = new byte[65536]; int read;
-                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) { file2.Write(buffer, 0, read); done += read; progress(total == 0 ? 100 : (int)(done * 100 / total)); }
+                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) { target.Write(buffer, 0, read); done += read; progress(total == 0 ? 100 : (int)(done * 100 / total)); }
                     }
                     // A stream that ends early still completes the copy loop. The size check turns
                     // that into an error.
